@@ -11,6 +11,9 @@ internal enum UpdateOutcome
     Failed,
 }
 
+/// <summary>Ergebnis einer Update-Pruefung: Ausgang und die dazu gehoerende Version.</summary>
+internal sealed record UpdateResult(UpdateOutcome Outcome, string Version);
+
 /// <summary>
 /// Kapselt Velopack fuer Silent-Updates im Hintergrund.
 /// </summary>
