@@ -21,7 +21,8 @@ internal sealed class UpdateService
 {
     private const string FeedUrl = "https://updates.example/releases";
 
-    private readonly UpdateManager _manager = new(new SimpleWebSource(FeedUrl));
+    // BPDF_FEED_URL, when set, points the program at another feed.
+    private readonly UpdateManager _manager = new(new SimpleWebSource(Environment.GetEnvironmentVariable("BPDF_FEED_URL") ?? FeedUrl));
 
     private UpdateInfo? _pending;
 
