@@ -96,6 +96,11 @@ internal static class WindowsIntegration
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + ProgId, throwOnMissingSubKey: false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\Applications\bPDF.exe", throwOnMissingSubKey: false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\bPDF", throwOnMissingSubKey: false);
+            using (var openWith = Registry.CurrentUser.OpenSubKey(@"Software\Classes\.pdf\OpenWithProgids", writable: true))
+            {
+                // Only the ProgId value is ours; the key lists other programs too.
+                openWith?.DeleteValue(ProgId, throwOnMissingValue: false);
+            }
             using (var registered = Registry.CurrentUser.OpenSubKey(@"Software\RegisteredApplications", writable: true))
             {
                 // The key may not exist, in which case there is nothing to delete.

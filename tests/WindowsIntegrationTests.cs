@@ -36,11 +36,18 @@ public class WindowsIntegrationTests : IDisposable
     {
         WindowsIntegration.Remove();
         WindowsIntegration.Apply(Exe);
+        // Mono refuses the None value Apply writes here, so the test puts it in place itself.
+        const string OpenWith = @"Software\Classes\.pdf\OpenWithProgids";
+        using (var openWith = Registry.CurrentUser.CreateSubKey(OpenWith))
+        {
+            openWith.SetValue("bPDF.pdf", string.Empty);
+        }
 
         WindowsIntegration.Remove();
         WindowsIntegration.Remove();
 
         Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\bPDF.pdf"));
         Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\Applications\bPDF.exe"));
+        Assert.DoesNotContain("bPDF.pdf", Registry.CurrentUser.OpenSubKey(OpenWith)!.GetValueNames());
     }
 }
