@@ -5,7 +5,7 @@ namespace Bpdf.Tests;
 
 /// <summary>
 /// Runs against HKCU (under Mono its emulation in ~/.mono/registry). Mono refuses the None
-/// value of "Open with", so only the keys written before it are checked.
+/// value of "Open with", so the Apply test checks only the keys written before it.
 /// </summary>
 public class WindowsIntegrationTests : IDisposable
 {
