@@ -1,17 +1,3 @@
-using Bpdf;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Velopack;
-
 namespace Bpdf
 {
     /// <summary>
